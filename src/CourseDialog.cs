@@ -65,6 +65,9 @@ namespace WeekDesk
             planner = model;
             count = Caption("", 13, Accent, true);
             endDate = Ui.Text("", 14, Palette.Ink, true);
+            merge = new CheckBox { Content = "合并到草稿" };
+            // Checked by default; LoadWeek sets its text and shows it only with a known term.
+            filterByWeek = new CheckBox { IsChecked = true };
             merge.Foreground = Muted;
             filterByWeek.Foreground = Accent;
             firstMonday = term ?? Schedule.Monday(model.Today);
@@ -248,7 +251,7 @@ namespace WeekDesk
 
         void Browse()
         {
-            var dialog = new OpenFileDialog { Title = "导入一周课表", Filter = "全部课表|*.pdf;*.docx;*.doc;*.rtf;*.jpg;*.jpeg;*.png;*.bmp;*.tif;*.tiff;*.xlsx;*.csv;*.tsv;*.txt|PDF 文档|*.pdf|Word 文档|*.docx;*.doc;*.rtf|课表图片|*.jpg;*.jpeg;*.png;*.bmp;*.tif;*.tiff|Excel 工作簿|*.xlsx|表格或课程文字|*.csv;*.tsv;*.txt" };
+            var dialog = new OpenFileDialog { Title = "导入一周课表", Filter = ScheduleReader.Filter };
             if (dialog.ShowDialog(this) == true) ImportFile(dialog.FileName); }
 
         void Paste()

@@ -16,11 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace WeekDesk {
-/// <summary>
-/// Start and End begin at -1, and Duration is End minus Start. Copy is a member-wise clone, which
-/// copies every field here because they are all value types.
-/// </summary>
-public sealed class PeriodTime { public int Number, Start=-1, End=-1; [DefaultValue(false)] public bool Estimated; internal int Duration => End-Start; internal PeriodTime Copy() => (PeriodTime)MemberwiseClone(); }
 internal sealed class CourseSheet : StackPanel {
  static readonly string[] Days={"周一","周二","周三","周四","周五","周六","周日"};
  readonly Button calendar,details; readonly ContentControl host=new ContentControl{HorizontalContentAlignment=HorizontalAlignment.Stretch};

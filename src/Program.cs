@@ -21,6 +21,9 @@ namespace WeekDesk
         [STAThread]
         public static void Main(string[] args)
         {
+            // .NET knows only a few encodings until this runs; the RTF, .doc and GBK text readers
+            // need code pages 1252, 54936, 932, 936 and 950.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             bool firstInstance;
             bool oldVersionRunning;
             // The out value is true when this call created the event. A running instance that

@@ -186,7 +186,7 @@ namespace WeekDesk
         private static string StartupCommand
         {
             // The quoted path is compared against the registry value and written into it.
-            get { return "\"" + Assembly.GetExecutingAssembly().Location + "\""; }
+            get { return "\"" + Environment.ProcessPath + "\""; }
         }
 
         /// <summary>True if the current-user Run entry points at this executable.</summary>

@@ -2,8 +2,7 @@
  * Shared building blocks for the planner's code-built WPF interface: hex colour strings, font
  * stacks and 24-unit stroke icon paths, plus factories that turn them into frozen brushes, labels,
  * icons, horizontal rows and flat buttons that share one template. Grid helpers place children and
- * declare columns. Small formatters turn dates and minutes-of-day into text and parse typed times
- * back into minutes.
+ * declare columns.
  */
 using System;
 using System.Windows;
@@ -15,7 +14,7 @@ using System.Windows.Shapes;
 
 namespace WeekDesk;
 
-static class Ui {
+static partial class Ui {
     internal const string Ink = "#1C3440", Muted = "#607481", Green = "#087969", Pale = "#E1F4EE", Hairline = "#2090A8B3";
     internal static readonly FontFamily Chinese = new("Microsoft YaHei UI, Microsoft YaHei, Segoe UI");
     internal static readonly FontFamily Digits = new("Segoe UI, Microsoft YaHei UI");
@@ -79,19 +78,4 @@ static class Ui {
     /// 27, -1) gives a 27-pixel column followed by one that takes the remaining width.
     /// </summary>
     internal static void Columns(Grid grid, params double[] sizes) { foreach (var size in sizes) grid.ColumnDefinitions.Add(new() { Width = size < 0 ? new(-size, GridUnitType.Star) : size == 0 ? GridLength.Auto : new(size) }); }
-    /// <summary>
-    /// Invariant culture keeps yyyy-MM-dd independent of the user's calendar and digit settings.
-    /// </summary>
-    internal static string Iso(DateTime date) => date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-    /// <summary>
-    /// Minutes since midnight to hh:mm, e.g. 545 gives 09:05 and 1440 gives 24:00.
-    /// </summary>
-    internal static string Time(int minutes) => $"{minutes / 60:00}:{minutes % 60:00}";
-    internal static string Range(int start, int end) => Time(start) + " – " + Time(end);
-    /// <summary>
-    /// Needs exactly one colon, ASCII or full-width, between two integers, so "9：05" yields 545.
-    /// Hours 0–24 and minutes 0–59 pass, with 24:00 (1440) as the only hour-24 value; on rejection
-    /// minutes stays 0 and the result is false.
-    /// </summary>
-    internal static bool ReadTime(string value, out int minutes) { minutes = 0; var parts = value.Trim().Replace('：', ':').Split(':'); if (parts.Length != 2 || !int.TryParse(parts[0], out var h) || !int.TryParse(parts[1], out var m)) return false; if (h < 0 || h > 24 || m < 0 || m > 59 || (h == 24 && m > 0)) return false; minutes = h * 60 + m; return true; }
 }
