@@ -39,6 +39,28 @@ namespace WeekDesk.Tests
             return Assert.Single(entries, c => c.Title == title);
         }
 
+        /// <summary>
+        /// One week as a grid: a period and bell-time rail, then a course on Monday and Tuesday.
+        /// </summary>
+        static readonly string[][] Grid =
+        {
+            new[] { "节次", "周一", "周二" },
+            new[] { "第1-2节 08:00-09:35", "高等数学@A101", "" },
+            new[] { "第3-4节 09:55-11:30", "", "大学英语@李四@B202" },
+        };
+
+        static string Csv => string.Join("\n", Grid.Select(row => string.Join(",", row))) + "\n";
+
+        static void AssertGrid(List<CourseEntry> entries)
+        {
+            Assert.Equal(2, entries.Count);
+            AssertCourse(Single(entries, "高等数学"), 0, 480, 575, "A101");
+            var english = Single(entries, "大学英语");
+            AssertCourse(english, 1, 595, 690, "B202");
+            Assert.Equal("李四", english.Teacher);
+            Assert.Equal((3, 4), (english.FirstPeriod, english.LastPeriod));
+        }
+
         static void AssertCourse(CourseEntry course, int day, int start, int end, string room)
         {
             Assert.Equal(day, course.Day);
@@ -50,16 +72,7 @@ namespace WeekDesk.Tests
         [Fact]
         public async Task CsvWeekGrid()
         {
-            string path = Write("week.csv", Encoding.UTF8.GetBytes(
-                "节次,周一,周二,周三\n第1-2节 08:00-09:35,高等数学@A101,,\n第3-4节 09:55-11:30,,大学英语@李四@B202,\n"));
-            var entries = await ScheduleReader.ReadAsync(path, 0);
-            Assert.Equal(2, entries.Count);
-            AssertCourse(Single(entries, "高等数学"), 0, 480, 575, "A101");
-            var english = Single(entries, "大学英语");
-            AssertCourse(english, 1, 595, 690, "B202");
-            Assert.Equal("李四", english.Teacher);
-            Assert.Equal(3, english.FirstPeriod);
-            Assert.Equal(4, english.LastPeriod);
+            AssertGrid(await ScheduleReader.ReadAsync(Write("week.csv", Encoding.UTF8.GetBytes(Csv)), 0));
         }
 
         [Fact]
@@ -118,15 +131,11 @@ namespace WeekDesk.Tests
         [Fact]
         public async Task DocxTable()
         {
-            string Row(params string[] cells) => "<w:tr>" + string.Concat(cells.Select(c => $"<w:tc><w:p><w:r><w:t>{c}</w:t></w:r></w:p></w:tc>")) + "</w:tr>";
+            string Row(string[] cells) => "<w:tr>" + string.Concat(cells.Select(c => $"<w:tc><w:p><w:r><w:t>{c}</w:t></w:r></w:p></w:tc>")) + "</w:tr>";
             string path = Write("week.docx", Zip(("word/document.xml",
                 "<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'><w:body><w:p><w:r><w:t>2026 秋季课表</w:t></w:r></w:p><w:tbl>"
-                + Row("节次", "周一", "周二") + Row("第1-2节 08:00-09:35", "高等数学@A101", "") + Row("第3-4节 09:55-11:30", "", "大学英语@B202")
-                + "</w:tbl></w:body></w:document>")));
-            var entries = await ScheduleReader.ReadAsync(path, 0);
-            Assert.Equal(2, entries.Count);
-            AssertCourse(Single(entries, "高等数学"), 0, 480, 575, "A101");
-            AssertCourse(Single(entries, "大学英语"), 1, 595, 690, "B202");
+                + string.Concat(Grid.Select(Row)) + "</w:tbl></w:body></w:document>")));
+            AssertGrid(await ScheduleReader.ReadAsync(path, 0));
         }
 
         [Fact]
@@ -135,22 +144,15 @@ namespace WeekDesk.Tests
             // Chinese text as \uN? escapes; the reader starts in code page 1252, which .NET has only
             // once the code-pages provider is registered.
             string Escape(string text) => string.Concat(text.Select(c => c < 128 ? c.ToString() : "\\u" + (short)c + "?"));
-            string Row(params string[] cells) => "\\trowd\\cellx1000\\cellx2000\\cellx3000 " + string.Concat(cells.Select(c => "\\pard\\intbl " + Escape(c) + "\\cell ")) + "\\row\n";
-            string path = Write("week.rtf", Encoding.ASCII.GetBytes("{\\rtf1\\ansi\\ansicpg1252{\\fonttbl{\\f0 SimSun;}}\n"
-                + Row("节次", "周一", "周二") + Row("第1-2节 08:00-09:35", "高等数学@A101", "") + Row("第3-4节 09:55-11:30", "", "大学英语@B202") + "}"));
-            var entries = await ScheduleReader.ReadAsync(path, 0);
-            Assert.Equal(2, entries.Count);
-            AssertCourse(Single(entries, "高等数学"), 0, 480, 575, "A101");
-            AssertCourse(Single(entries, "大学英语"), 1, 595, 690, "B202");
+            string Row(string[] cells) => "\\trowd\\cellx1000\\cellx2000\\cellx3000 " + string.Concat(cells.Select(c => "\\pard\\intbl " + Escape(c) + "\\cell ")) + "\\row\n";
+            string path = Write("week.rtf", Encoding.ASCII.GetBytes("{\\rtf1\\ansi\\ansicpg1252{\\fonttbl{\\f0 SimSun;}}\n" + string.Concat(Grid.Select(Row)) + "}"));
+            AssertGrid(await ScheduleReader.ReadAsync(path, 0));
         }
 
         [Fact]
         public async Task GbkCsv()
         {
-            string path = Write("gbk.csv", Encoding.GetEncoding(936).GetBytes("节次,周一,周二\n第1-2节 08:00-09:35,高等数学@A101,\n"));
-            var entries = await ScheduleReader.ReadAsync(path, 0);
-            AssertCourse(Assert.Single(entries), 0, 480, 575, "A101");
-            Assert.Equal("高等数学", entries[0].Title);
+            AssertGrid(await ScheduleReader.ReadAsync(Write("gbk.csv", Encoding.GetEncoding(936).GetBytes(Csv)), 0));
         }
 
         /// <summary>

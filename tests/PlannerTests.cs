@@ -39,20 +39,20 @@ namespace WeekDesk.Tests
         public void SavedWeekReachesTheCard()
         {
             // The second course gives only periods, so it keeps the built-in times of its row.
-            var week = Imported("节次,周一,周二\n第1-2节 08:00-09:35,高等数学@A101,\n第3-4节,,大学英语@B202\n");
+            var week = Imported("节次,周一,周二\n第1-2节 08:10-09:45,高等数学@A101,\n第3-4节,,大学英语@B202\n");
             Assert.NotNull(week.Times);
             Store.Save(WithWeek(week).Data);
             var planner = new Planner(Store.Load(), Monday.AddDays(2));
             var lessons = planner.Lessons(Monday).ToList();
             Assert.Equal(new[] { "高等数学", "大学英语" }, lessons.Select(l => l.Title));
-            Assert.Equal((0, 480, 575, "A101"), (lessons[0].Day, lessons[0].Start, lessons[0].End, lessons[0].Room));
+            Assert.Equal((0, 490, 585, "A101"), (lessons[0].Day, lessons[0].Start, lessons[0].End, lessons[0].Room));
             Assert.Equal((1, 595, 690), (lessons[1].Day, lessons[1].Start, lessons[1].End));
             Assert.Equal("第3-4节", lessons[1].PeriodLabel);
             Assert.Equal(2, planner.CourseCount);
             // The card's rows follow the week's own times, and a plan in the evening adds a row.
             var evening = new Plan { Id = "e", Date = "2020-09-09", Title = "复习", Start = 20 * 60, End = 21 * 60 };
             var rows = planner.DisplayRows(new List<Plan> { evening });
-            Assert.Contains(rows, r => r.Start == 480 && r.End == 575);
+            Assert.Contains(rows, r => r.Start == 490 && r.End == 585);
             Assert.Contains(rows, r => r.Start == lessons[1].Start && r.End == lessons[1].End);
             Assert.Equal(24 * 60, rows.Last().End);
             // Another week keeps the built-in schedule.
