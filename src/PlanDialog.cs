@@ -83,12 +83,13 @@ namespace WeekDesk {
             int start, end;
             if (!Ui.ReadTime(from.Text, out start) || !Ui.ReadTime(until.Text, out end)) { Notice.Text = "请按 08:00 这样的格式填写时间。"; return; }
             DateTime own = date.SelectedDate.Value.Date, monday = Schedule.Monday(own);
+            string what = title.Text.Trim();
             // The plan on the own date keeps the Id and the done mark; the other days get new
             // plans.
-            var plans = new List<Plan> { new Plan { Id = item.Id, Date = Ui.Iso(own), Title = title.Text.Trim(), Start = start, End = end, Done = item.Done } };
+            var plans = new List<Plan> { new Plan { Id = item.Id, Date = Ui.Iso(own), Title = what, Start = start, End = end, Done = item.Done } };
             for (int day = 0; day < 7; day++)
                 if (monday.AddDays(day) != own && days[day].IsChecked == true)
-                    plans.Add(new Plan { Id = Guid.NewGuid().ToString("N"), Date = Ui.Iso(monday.AddDays(day)), Title = title.Text.Trim(), Start = start, End = end });
+                    plans.Add(new Plan { Id = Guid.NewGuid().ToString("N"), Date = Ui.Iso(monday.AddDays(day)), Title = what, Start = start, End = end });
             foreach (Plan plan in plans) {
                 string problem = planner.Problem(plan);
                 if (problem != null) { Notice.Text = (plans.Count > 1 ? plan.Date + "：" : "") + problem; return; }

@@ -115,7 +115,8 @@ namespace WeekDesk.Tests
             Assert.Null(free.Title);
             // The next week is free, so its Monday's first row is offered.
             planner.Monday = Monday.AddDays(7);
-            Assert.Equal((Ui.Iso(Monday.AddDays(7)), Schedule.Starts[0]), (planner.NextFree().Date, planner.NextFree().Start));
+            var next = planner.NextFree();
+            Assert.Equal((Ui.Iso(Monday.AddDays(7)), Schedule.Starts[0]), (next.Date, next.Start));
         }
 
         [Fact]
