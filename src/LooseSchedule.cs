@@ -89,7 +89,7 @@ namespace WeekDesk {
                 return false;
             // Cells are joined with spaces, and a bare range such as "3-4" becomes "3-4节" so it
             // reads as a period.
-            result = Read(string.Join("\n", rows.Select(row => string.Join(" ", row.Select(c => Regex.IsMatch(c, @"^\d{1,2}-\d{1,2}$") ? c + "节" : c)))), week);
+            result = Read(string.Join("\n", rows.Select(row => string.Join(" ", row.Select(c => Regex.IsMatch(c ?? "", @"^\d{1,2}-\d{1,2}$") ? c + "节" : c)))), week);
             return true;
         }
         internal static List<CourseEntry> Read(string text, int teachingWeek) {

@@ -127,6 +127,8 @@ namespace WeekDesk {
   /// between \x14 and \x15 remains. \a ends a cell and \a\a ends a row; the first row's cell count,
   /// taken from the last \r before the first \a, is applied to each following row until one does
   /// not match. For "A\aB\aC\a\a" the count is 3 and the row becomes "A\tB\tC" plus a newline.
+  /// An empty cell also reads as \a\a, so the first row ends at the doubled mark whose count's rows
+  /// reach furthest, the nearest on a tie. A \r outside rows ends a paragraph and becomes a newline.
   /// Stray \a outside rows become tabs.
   /// </summary>
   static string TableText(string text) {
@@ -137,11 +139,13 @@ namespace WeekDesk {
    while(at<text.Length) {
     int mark=text.IndexOf('\a',at);int end=mark<0?-1:text.IndexOf("\a\a",mark,StringComparison.Ordinal);
     if(end<0) {
-     result.Append(text.Substring(at).Replace('\a','\t'));break;
+     result.Append(text.Substring(at).Replace('\a','\t').Replace('\r','\n'));break;
     }
     int start=Math.Max(at,text.LastIndexOf('\r',mark)+1);
-    result.Append(text,at,start-at);
+    result.Append(text.Substring(at,start-at).Replace('\r','\n'));
     int cells=text.Substring(start,end-start).Split('\a').Length;if(cells>128)throw BadFile();
+    for(int count=cells+1,cut=end+1,reach=RowsEnd(text,start,cells),far;count<=128&&cut>=0&&cut+1<text.Length;count++,cut=text.IndexOf('\a',cut+1))
+     if(text[cut+1]=='\a'&&(far=RowsEnd(text,start,count))>reach){reach=far;cells=count;}
     at=start;
     while(at<text.Length) {
      int next=at;
@@ -154,6 +158,10 @@ namespace WeekDesk {
     }
    }
    return result.ToString();
+  }
+  // Where rows of this many cells, each row closed by one more \a, stop matching from start.
+  static int RowsEnd(string text,int start,int cells) {
+   return start+new Regex(@"\G(?:(?:[^\a]*\a){"+cells+@"}\a)*").Match(text,start).Length;
   }
   struct Group {
    internal bool Skip;internal bool Table;internal int Fallback;

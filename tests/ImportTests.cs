@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -223,6 +224,26 @@ namespace WeekDesk.Tests
             Assert.Equal("高等数学,线性代数,大学英语,体育", Titles(0));
             // A grid with nothing in the chosen week is refused with a message.
             Assert.Throws<InvalidDataException>(() => WeekFiles.ParseEntries("课程名称,星期,节次,周次\n线性代数,周一,3-4,10-16周\n", 3));
+        }
+
+        [Fact]
+        public void PictureRowsWithUnreadCells()
+        {
+            // The picture readers hand CourseImport their rows with unread cells left null.
+            var rows = new List<string[]> { new[] { "周一 1-2节 高等数学", null }, new[] { "周三 3-4节 大学英语", "B202" } };
+            var entries = CourseImport.ParseRows(rows, 0, null);
+            Assert.Equal((0, 1, 2), (Single(entries, "高等数学").Day, Single(entries, "高等数学").FirstPeriod, Single(entries, "高等数学").LastPeriod));
+            Assert.Equal((2, "B202"), (Single(entries, "大学英语").Day, Single(entries, "大学英语").Room));
+        }
+
+        [Fact]
+        public void LegacyWordTableText()
+        {
+            // A binary .doc needs ole32 to open, so its text goes to the table pass directly: \r ends
+            // a paragraph, \a a cell and one more \a the row. The first row has an empty cell.
+            var tableText = typeof(WordLegacy).GetMethod("TableText", BindingFlags.NonPublic | BindingFlags.Static);
+            string text = (string)tableText.Invoke(null, new object[] { "2026 秋季课表\r节次\a\a周二\a\a1-2节\a高等数学\a大学英语\a\a备注\r" });
+            Assert.Equal("2026 秋季课表\n节次\t\t周二" + Environment.NewLine + "1-2节\t高等数学\t大学英语" + Environment.NewLine + "备注\n", text);
         }
     }
 }
