@@ -232,8 +232,10 @@ namespace WeekDesk.Tests
             // The picture readers hand CourseImport their rows with unread cells left null.
             var rows = new List<string[]> { new[] { "周一 1-2节 高等数学", null }, new[] { "周三 3-4节 大学英语", "B202" } };
             var entries = CourseImport.ParseRows(rows, 0, null);
-            Assert.Equal((0, 1, 2), (Single(entries, "高等数学").Day, Single(entries, "高等数学").FirstPeriod, Single(entries, "高等数学").LastPeriod));
-            Assert.Equal((2, "B202"), (Single(entries, "大学英语").Day, Single(entries, "大学英语").Room));
+            var math = Single(entries, "高等数学");
+            Assert.Equal((0, 1, 2), (math.Day, math.FirstPeriod, math.LastPeriod));
+            var english = Single(entries, "大学英语");
+            Assert.Equal((2, "B202"), (english.Day, english.Room));
         }
 
         [Fact]
