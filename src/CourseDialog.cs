@@ -145,8 +145,8 @@ namespace WeekDesk
             var grid = new Grid { Margin = new Thickness(0, 6, 0, 10) };
             Ui.Columns(grid, 0, -1, 0);
             // Steps are exactly seven days, so Monday stays a Monday.
-            Button previous = Ui.IconButton("M 15,6 L 9,12 15,18", "前一周", delegate { ChooseWeek(Monday.AddDays(-7)); }, Palette.Muted);
-            Button next = Ui.IconButton("M 9,6 L 15,12 9,18", "后一周", delegate { ChooseWeek(Monday.AddDays(7)); }, Palette.Muted);
+            Button previous = Ui.IconButton(Ui.ArrowLeft, "前一周", delegate { ChooseWeek(Monday.AddDays(-7)); }, Palette.Muted);
+            Button next = Ui.IconButton(Ui.ArrowRight, "后一周", delegate { ChooseWeek(Monday.AddDays(7)); }, Palette.Muted);
             Button current = Ui.Button(Ui.Text("本周", 13, Palette.Accent, false), "回到当前周", delegate { ChooseWeek(Schedule.Monday(planner.Today)); }, Palette.Pale, 31);
             endDate.Margin = new Thickness(8, 0, 0, 0);
             filterByWeek.Margin = new Thickness(14, 0, 0, 0);

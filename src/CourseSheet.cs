@@ -172,7 +172,7 @@ internal sealed class CourseSheet : StackPanel {
   var teacher=Input(row,5,entry.Teacher,place+"教师",80);var room=Input(row,6,entry.Room,place+"教室",100);
   var weeks=Ui.Text(string.IsNullOrEmpty(entry.Weeks)?"—":entry.Weeks,12,palette.Muted,false);weeks.ToolTip=string.IsNullOrEmpty(entry.Weeks)?"未标周次，保存到所选周":weeks.Text;Ui.Place(row,weeks,7,0).Margin=new Thickness(8,0,2,0);
   // Removing drops the entry from all three collections and its row, without rebuilding the view.
-  var remove=Ui.IconButton("M 6,6 L 18,18 M 18,6 L 6,18","删除这行课程",()=>{invalid.Remove(entry);fields.Remove(entry);entries.Remove(entry);lines.Children.Remove(row);changed();},palette.Muted);
+  var remove=Ui.IconButton(Ui.CloseIcon,"删除这行课程",()=>{invalid.Remove(entry);fields.Remove(entry);entries.Remove(entry);lines.Children.Remove(row);changed();},palette.Muted);
   remove.Width=30;Ui.Place(row,remove,8,0);
   // Changing the day does not re-sort the entries or move the row.
   day.SelectionChanged+=(_,__)=>{entry.Day=day.SelectedIndex;changed();};

@@ -37,10 +37,10 @@ namespace WeekDesk {
         Grid CoursesHeader() {
             var row = new Grid();
             Ui.Columns(row, 30, -1, 0, 22);
-            Ui.Place(row, Ui.Icon("M 6,5 L 18,5 Q 21,5 21,8 L 21,18 Q 21,21 18,21 L 6,21 Q 3,21 3,18 L 3,8 Q 3,5 6,5 Z M 8,3 L 8,7 M 16,3 L 16,7 M 3,10 L 21,10 M 8,15 L 11,18 16,13", Palette.Accent, 20, 1.8), 0, 0);
+            Ui.Place(row, Ui.Icon(Ui.Calendar, Palette.Accent, 20, 1.8), 0, 0);
             Ui.Place(row, Ui.Text("添加课程", 14, Palette.Accent, true), 1, 0);
             Ui.Place(row, Ui.Text("导入或编辑一周课表", 12, Palette.Classic ? "#3D776E" : Palette.Muted), 2, 0);
-            Ui.Place(row, Ui.Icon("M 9,6 L 15,12 9,18", Palette.Accent, 17, 1.8), 3, 0);
+            Ui.Place(row, Ui.Icon(Ui.ArrowRight, Palette.Accent, 17, 1.8), 3, 0);
             return row;
         }
 
@@ -137,7 +137,7 @@ namespace WeekDesk {
                 // Copied so each button's delegate keeps its own index.
                 int saved = index;
                 var choice = PlannerTheme.For(index);
-                var tick = ticks[index] = new Border { Width = 15, Height = 15, CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 4, 0), Background = Ui.Brush(choice.Accent), Child = Ui.Icon("M 5,12 L 10,17 19,7", "White", 13, 2.7) };
+                var tick = ticks[index] = new Border { Width = 15, Height = 15, CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 4, 0), Background = Ui.Brush(choice.Accent), Child = Ui.Icon(Ui.Check, "White", 13, 2.7) };
                 var text = Ui.Line(tick, Ui.Text(choice.Name, 13, choice.Accent, true));
                 var button = choices[index] = Ui.Button(text, choice.Name + (index == 0 ? "背景" : "渐变背景"), delegate {
                     // Clicking the theme that is already chosen does nothing, so no redundant

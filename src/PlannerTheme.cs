@@ -37,7 +37,7 @@ namespace WeekDesk
             // With no corner colours the theme is Classic. It then keeps a white background, and
             // Tile and Shadow stay null.
             Name = name; Accent = accent; Pale = pale; Ink = ink; Muted = muted; Classic = corners.Length == 0;
-            Hairline = Classic ? "#2090A8B3" : Tint(ink, "13");
+            Hairline = Classic ? Ui.Hairline : Tint(ink, "13");
             if (Classic) { background = Brushes.White; return; }
 
             RectangleGeometry full = new RectangleGeometry(new Rect(0, 0, 1, 1));
@@ -90,7 +90,7 @@ namespace WeekDesk
         /// </summary>
         private static readonly PlannerTheme[] Choices =
         {
-            new PlannerTheme("经典白", "#087969", "#E1F4EE", "#1C3440", "#607481"),
+            new PlannerTheme("经典白", Ui.Green, Ui.Pale, Ui.Ink, Ui.Muted),
             new PlannerTheme("浅绿", "#42663B", "#EBF4DC", "#263524", "#41543A", "#BBDDAF", "#DDEAC3", "#D3E7BB", "#F2EEC7"),
             new PlannerTheme("浅蓝", "#315F9D", "#E8F1FF", "#1D2F4B", "#344C6D", "#E5EDFC", "#C0D6F4", "#BACFF3", "#8AB1EB"),
             new PlannerTheme("浅粉", "#A53F64", "#FFF0F5", "#402934", "#654052", "#FDE8F1", "#F7CAD8", "#F5C5D7", "#F0A3BC")

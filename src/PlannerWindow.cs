@@ -256,7 +256,7 @@ sealed class PlannerWindow : Window {
   StackPanel left = Ui.Line();
   if (sizeClass > 1) left.Children.Add(new Border {
    Background = Ui.Brush(theme.Accent), CornerRadius = new CornerRadius(12), Width = 38, Height = 38,
-   Child = Ui.Icon("M 6,5 L 18,5 Q 21,5 21,8 L 21,18 Q 21,21 18,21 L 6,21 Q 3,21 3,18 L 3,8 Q 3,5 6,5 Z M 8,3 L 8,7 M 16,3 L 16,7 M 3,10 L 21,10 M 8,15 L 11,18 16,13", "White", 24, 1.9),
+   Child = Ui.Icon(Ui.Calendar, "White", 24, 1.9),
    Margin = new Thickness(4, 0, 10, 0)
   });
   if (sizeClass > 0) left.Children.Add(Ui.Text("周计划", sizeClass == 1 ? 17 : 22, theme.Ink, true));
@@ -284,8 +284,8 @@ sealed class PlannerWindow : Window {
   if (sizeClass <= 1) range = monday.ToString("M/d") + " – " + sunday.ToString("M/d");
   TextBlock title = Ui.Text(range, sizeClass < 2 ? 13 : 15, theme.Ink, true);
   title.Margin = new Thickness(sizeClass == 0 ? 0 : 6, 0, sizeClass == 0 ? 0 : 6, 0);
-  Button prev = Ui.IconButton("M 15,6 L 9,12 15,18", "上一周", () => Move(-7), theme.Muted);
-  Button next = Ui.IconButton("M 9,6 L 15,12 9,18", "下一周", () => Move(7), theme.Muted);
+  Button prev = Ui.IconButton(Ui.ArrowLeft, "上一周", () => Move(-7), theme.Muted);
+  Button next = Ui.IconButton(Ui.ArrowRight, "下一周", () => Move(7), theme.Muted);
   StackPanel nav = Ui.Line(prev, title, next);
   if (sizeClass < 2) prev.Width = next.Width = 26;
   nav.HorizontalAlignment = HorizontalAlignment.Center;
@@ -304,7 +304,7 @@ sealed class PlannerWindow : Window {
   }
   Ui.Place(header, nav, 1, 0);
 
-  StackPanel right = Ui.Line(Ui.Icon("M 12,5 L 12,19 M 5,12 L 19,12", "White", 20, 2.1));
+  StackPanel right = Ui.Line(Ui.Icon(Ui.Plus, "White", 20, 2.1));
   if (sizeClass == 3) {
    TextBlock label = Ui.Text("添加计划", 14, "White", true);
    label.Margin = new Thickness(4, 0, 3, 0);
@@ -313,8 +313,7 @@ sealed class PlannerWindow : Window {
   // `NextFree` supplies a new plan, and `false` opens the dialog as an add rather than an edit.
   Button add = Ui.Button(right, "添加计划，可自定课间或其他时间", () => Edit(planner.NextFree(), false), theme.Accent, 36);
   if (sizeClass != 3) add.Padding = new Thickness(8, 0, 8, 0);
-  Button opt = Ui.IconButton("M 9.6,3.9 L 10.2,2 13.8,2 14.4,3.9 16.15,4.7 18.05,4 20.45,6.5 19.7,8.3 20.4,10 22,10.6 22,13.6 20.1,14.4 19.4,16.1 20,18 17.6,20.4 15.8,19.7 14,20.4 13.3,22 10.2,22 9.55,20.25 7.8,19.5 5.95,20.2 3.6,17.8 4.35,15.9 3.55,14.1 2,13.45 2,10.35 3.8,9.65 4.55,7.95 3.85,6.05 6.15,3.8 8.05,4.6 Z M 15.4,12 A 3.4,3.4 0 1 1 8.6,12 A 3.4,3.4 0 1 1 15.4,12",
-   "设置与退出 · 添加课程", Settings, theme.Muted);
+  Button opt = Ui.IconButton(Ui.Gear, "设置与退出 · 添加课程", Settings, theme.Muted);
   opt.Margin = new Thickness(sizeClass > 0 ? 9 : 3, 0, 0, 0);
   string collapse = Access != null && Access.HasHotkey
    ? "隐藏到托盘（" + Access.HotkeyText + " 调出）" : "隐藏到托盘，单击周计划图标调出";

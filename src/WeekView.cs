@@ -30,7 +30,7 @@ sealed class WeekView : Grid {
   Ui.Columns(this,70,-1,-1,-1,-1,-1,-1,-1);RowDefinitions.Add(new RowDefinition{Height=new GridLength(53)});
   var lessons=planner.Lessons(planner.Monday).ToList();var rows=planner.DisplayRows(weekPlans);
   foreach(var row in rows)RowDefinitions.Add(new RowDefinition{Height=new GridLength(1,GridUnitType.Star)});
-  Ui.Place(this,Fit(Ui.Icon("M 21,12 A 9,9 0 1 1 3,12 A 9,9 0 1 1 21,12 M 12,6.5 L 12,12 16,14",theme.Classic?"#778D96":theme.Muted,19,1.8)),0,0);
+  Ui.Place(this,Fit(Ui.Icon(Ui.Clock,theme.Classic?"#778D96":theme.Muted,19,1.8)),0,0);
   for(int d=0;d<7;d++) {
    var date=planner.Monday.AddDays(d);bool today=date==planner.Today;
    var dayBand=new Border{Background=Ui.Brush(today?(theme.Classic?"#10087969":"#36FFFFFF"):"Transparent"),CornerRadius=new CornerRadius(14),IsHitTestVisible=false,Margin=new Thickness(1,0,1,0)};
@@ -115,7 +115,7 @@ sealed class WeekView : Grid {
   var stack=new StackPanel{VerticalAlignment=VerticalAlignment.Center,HorizontalAlignment=HorizontalAlignment.Center};stack.Children.Add(start);stack.Children.Add(end);return stack;
  }
  Button FreeCell(DateTime date,PeriodTime band) {
-  var plus=Ui.Icon("M 12,5 L 12,19 M 5,12 L 19,12",theme.Accent,21,1.8);plus.Opacity=0;
+  var plus=Ui.Icon(Ui.Plus,theme.Accent,21,1.8);plus.Opacity=0;
   string tip=date.ToString("M 月 d 日")+"  "+Ui.Range(band.Start,band.End)+"  添加计划";
   var button=Ui.Button(Fit(plus),tip,()=>edit(planner.Suggest(date,band.Start,band.End),false),"Transparent",34);
   // A NaN height lets the button stretch to fill the cell instead of keeping the fixed height
@@ -130,7 +130,7 @@ sealed class WeekView : Grid {
   // the context menu.
   var cell=new Grid{Background=Brushes.Transparent};cell.Children.Add(cards);
   Action add=()=>edit(planner.Suggest(date,band.Start,end),false);
-  var plus=Ui.Button(Ui.Icon("M 12,5 L 12,19 M 5,12 L 19,12","White",14,2.3),"同格添加事项  "+date.ToString("M/d")+" "+Ui.Range(band.Start,end),add,theme.Accent,18);
+  var plus=Ui.Button(Ui.Icon(Ui.Plus,"White",14,2.3),"同格添加事项  "+date.ToString("M/d")+" "+Ui.Range(band.Start,end),add,theme.Accent,18);
   plus.Width=18;plus.Padding=new Thickness(0);plus.Margin=new Thickness(0,1,1,0);plus.HorizontalAlignment=HorizontalAlignment.Right;plus.VerticalAlignment=VerticalAlignment.Top;
   // The add button stays invisible and unclickable until the cell is hovered or the button has
   // keyboard focus; update checks both, so focus keeps it shown after the mouse leaves.
@@ -160,7 +160,7 @@ sealed class WeekView : Grid {
   // A lesson that does not exactly fill this band shows its time range; otherwise it shows the
   // teacher, unless the teacher already appears as detail.
   string secondary=lesson.Start!=band.Start||lesson.End!=band.End?range:(detail==teacher?"":teacher);
-  var card=new WeekCard(lesson.ShortTitle,detail,colors,null,null,null,secondary,"#087969",theme);
+  var card=new WeekCard(lesson.ShortTitle,detail,colors,null,null,null,secondary,Ui.Green,theme);
   // First equal to 0 marks a lesson that occurs only in this week; otherwise its week span is
   // listed.
   card.ToolTip=lesson.Title+(teacher==""?"":"\n教师  "+teacher)+"\n地点  "+room+"\n时间  "+range+(string.IsNullOrEmpty(lesson.PeriodLabel)?"":"  ·  "+lesson.PeriodLabel)+(string.IsNullOrEmpty(lesson.Weeks)?"":"\n原表周次  "+lesson.Weeks)+(lesson.First==0?"\n仅此周":"\n第 "+lesson.First+"–"+lesson.Last+" 周");return card;
