@@ -31,7 +31,7 @@ namespace WeekDesk
         /// The patterns use ASCII ':' and ',' because Clean's NFKC normalization folds the
         /// full-width forms into them.
         /// </summary>
-        static readonly Regex WeekTag = new Regex(@"(?:周次:?)?第?((?:\d{1,2}(?:-\d{1,2})?)(?:[,、](?:\d{1,2}(?:-\d{1,2})?))*)周");
+        static readonly Regex WeekTag = new Regex(@"(?:周次:?)?第?(" + Range + "(?:[,、]" + Range + ")*)周");
         /// <summary>
         /// True when a building or room word appears anywhere, when the text is only 3 or 4 digits,
         /// or when it is a short letter or Han prefix followed by 2 to 4 digits. For example "B305"
@@ -42,7 +42,7 @@ namespace WeekDesk
         /// The whole text must be one period or a pair, as Arabic digits or Han numerals up to 十九,
         /// with optional 第 and 节. For example "第3-4节" gives groups "3" and "4".
         /// </summary>
-        static readonly Regex Periods = new Regex(@"^第?((?:[0-9]{1,2}|十[一二三四五六七八九]?|[一二三四五六七八九]))(?:[-,、]((?:[0-9]{1,2}|十[一二三四五六七八九]?|[一二三四五六七八九])))?(?:大?节)?$");
+        static readonly Regex Periods = new Regex("^第?(" + Number + ")(?:[-,、](" + Number + "))?(?:大?节)?$");
         /// <summary>
         /// A character's index is the weekday number used throughout, with 0 for Monday and 6 for
         /// Sunday.
@@ -83,7 +83,7 @@ namespace WeekDesk
         /// </summary>
         internal static int Day(string day)
         {
-            var match = Regex.Match(Compact(day), @"^(?:星期|礼拜|周)?([一二三四五六日天1-7])(?:\(?[\d./年月日-]+\)?)?$");
+            var match = Regex.Match(Compact(day), "^" + DayPrefix + @"?([一二三四五六日天1-7])(?:\(?[\d./年月日-]+\)?)?$");
             if (!match.Success) return -1;
             char d = match.Groups[1].Value[0];
             return d >= '1' && d <= '7' ? d - '1' : d == '天' ? 6 : Days.IndexOf(d);
@@ -431,7 +431,7 @@ namespace WeekDesk
                 if (rowDay < 0 && value == "" && weekday != "") value = weekday;
                 // A week tag in the timing text replaces the week column's value.
                 value = WeekTag.Replace(value, m => { sourceWeek = m.Groups[1].Value; return ""; });
-                var prefix = Regex.Match(value, @"(?:星期|礼拜|周)[一二三四五六日天1-7]|^[一二三四五六日天](?=\s*[\[【(〔第\d])");
+                var prefix = Regex.Match(value, DayPrefix + @"[一二三四五六日天1-7]|^[一二三四五六日天](?=\s*[\[【(〔第\d])");
                 if (prefix.Success) { rowDay = Day(prefix.Value); value = value.Remove(prefix.Index, prefix.Length); }
                 string label; if (!InWeek(sourceWeek, value, week, out label)) continue;
                 value = Regex.Replace(value, @"\(?[单双]周?\)?", "").Trim(',', ';');
@@ -633,7 +633,7 @@ namespace WeekDesk
                 for (int c = 0; c < rows[r].Length; c++)
                 {
                     string text = Compact(rows[r][c]);
-                    if (!Regex.IsMatch(text, @"^(?:星期|礼拜|周)|^[一二三四五六日天]$")) continue;
+                    if (!Regex.IsMatch(text, "^" + DayPrefix + "|^[一二三四五六日天]$")) continue;
                     int day = Day(text);
                     if (day >= 0) coordinates.Add(c, day);
                 }
@@ -692,7 +692,7 @@ namespace WeekDesk
                 // the day only when the caller gave none.
                 line = Regex.Replace(line, @"(?:上课时间|时间|节次|上课星期|周次)\s*:\s*", " ");
                 line = Regex.Replace(line, @"星期\s*:\s*", "星期");
-                var weekday = Regex.Match(line, @"(?:星期|礼拜|周)\s*(?:[一二三四五六日天]|[1-7](?!\d))");
+                var weekday = Regex.Match(line, DayPrefix + @"\s*(?:[一二三四五六日天]|[1-7](?!\d))");
                 if (weekday.Success)
                 {
                     if (day < 0) day = Day(weekday.Value);
@@ -702,7 +702,7 @@ namespace WeekDesk
                 // appending 节.
                 if (weekday.Success) line = Regex.Replace(line, @"^\s*(\d{1,2}-\d{1,2})(?=\s|$)", "$1节");
                 var period = Regex.Match(line,
-                    @"(?<![\d-])(?:第\s*)?((?:[0-9]{1,2}|十[一二三四五六七八九]?|[一二三四五六七八九]))\s*(?:[-,、]\s*((?:[0-9]{1,2}|十[一二三四五六七八九]?|[一二三四五六七八九])))?\s*节");
+                    @"(?<![\d-])(?:第\s*)?(" + Number + @")\s*(?:[-,、]\s*(" + Number + @"))?\s*节");
                 if (period.Success)
                 {
                     if (timing == null) timing = ParseTiming(Compact(period.Value));
