@@ -263,11 +263,11 @@ namespace WeekDesk
             string weeks = "", parity = "";
             // Every week tag is collected with a leading comma, so "1-8周 10-12周" gives
             // ",1-8,10-12", and the tags are removed from the text.
-            value = WeekTag.Replace(value, new MatchEvaluator(m => { weeks += "," + m.Groups[1].Value; return ""; }));
+            value = WeekTag.Replace(value, m => { weeks += "," + m.Groups[1].Value; return ""; });
             // A parity marker is removed together with a trailing credit count when that count
             // ends the text. If several markers appear, the last one decides parity.
             value = Regex.Replace(value, @"(?:\([单双]周?\)|[单双]周)(?:\s*\d+(?:\.\d+)?(?:学分)?(?=\s*$))?",
-                new MatchEvaluator(m => { parity = m.Value; return ""; }));
+                m => { parity = m.Value; return ""; });
             if (!InWeek(weeks, parity, teachingWeek, out course.Weeks)) return null;
             value = Regex.Replace(value, @"\(\s*\)", "").Trim();
             value = Regex.Replace(value, @"\(([^()]{1,32})\)", m =>

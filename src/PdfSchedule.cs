@@ -37,8 +37,7 @@ namespace WeekDesk {
                             return decoded;
                         }
                     }
-                    var result = await ReadPages(pdf, teachingWeek);
-                    return result;
+                    return await ReadPages(pdf, teachingWeek);
                 }
             }
         }); }

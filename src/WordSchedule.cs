@@ -100,8 +100,7 @@ internal sealed class WordSchedule {
         foreach (ZipArchiveEntry picture in pictures) {
             // Pictures are read one by one, so an unreadable image only records an issue and the
             // remaining pictures are still tried.
-            try { C pictureEntries = entries;
-                pictureEntries.AddRange(await Picture(picture).ConfigureAwait(false));
+            try { entries.AddRange(await Picture(picture).ConfigureAwait(false));
             } catch (InvalidDataException ex) { issue = ex.Message;
             } catch (InvalidOperationException ex) { issue = ex.Message;
             } catch (ArgumentException) { issue = "Word 中的图片无法读取，请另存为 PNG 或 JPG 后导入。"; }
@@ -221,9 +220,7 @@ internal sealed class WordSchedule {
             .Attributes().Where(a => a.Name.LocalName is "embed" or "id").Select(a => a.Value));
         if (ids.Count == 0) yield break;
         HashSet<string> used = [];
-        using IEnumerator<XElement> en = Xml(rels).Elements().GetEnumerator();
-        while (en.MoveNext()) {
-            XElement relation = en.Current;
+        foreach (XElement relation in Xml(rels).Elements()) {
             // Only relationships the body refers to are used, and external targets are skipped
             // because they are not in the package.
             if (!ids.Contains((string?)relation.Attribute("Id"))
