@@ -392,9 +392,9 @@ namespace WeekDesk
             var result = new List<CourseEntry>();
             var starts = new List<PeriodTime>();
             // course and teacher come from the latest row that names a course. roomHint and
-            // dayHint hold the previous row's room and week text, which fill blank cells in
+            // weekHint hold the previous row's room and week text, which fill blank cells in
             // follow-on rows until a new course resets them.
-            string course = "", teacher = "", sourceWeek = "", roomHint = "", dayHint = "";
+            string course = "", teacher = "", sourceWeek = "", roomHint = "", weekHint = "";
             for (int r = first; r < rows.Count; r++)
             {
                 var row = rows[r];
@@ -415,15 +415,15 @@ namespace WeekDesk
                 if (subject != "" && LooseSchedule.Noise(subject)) continue;
                 if (subject.Length > 0)
                 {
-                    course = Title(subject); teacher = Cell(row, f.Teacher); roomHint = dayHint = "";
+                    course = Title(subject); teacher = Cell(row, f.Teacher); roomHint = weekHint = "";
                 }
                 else
                 {
                     if (Cell(row, f.Teacher).Length > 0) teacher = Cell(row, f.Teacher);
                     if (room == "") room = roomHint;
-                    if (sourceWeek == "") sourceWeek = dayHint;
+                    if (sourceWeek == "") sourceWeek = weekHint;
                 }
-                dayHint = sourceWeek; roomHint = room;
+                weekHint = sourceWeek; roomHint = room;
                 string weekday = Compact(Cell(row, f.Weekday));
                 int rowDay = Day(weekday);
                 // A weekday cell that is not a plain day name is treated as timing text. For
@@ -507,23 +507,23 @@ namespace WeekDesk
                     string text = Cell(rows[axis.Key], column.Key);
                     if (text == "") continue;
                     var time = axis.Value;
-                    var hidden = time;
+                    var bottom = time;
                     // A merged cell takes its last period and end time from the axis of its bottom
                     // row. When that row has no axis, the cell's own row is used and the row is
                     // marked inferred.
-                    if (merged != null && merged.TryGetValue(Tuple.Create(axis.Key, column.Key), out int end) && !axes.TryGetValue(end, out hidden))
+                    if (merged != null && merged.TryGetValue(Tuple.Create(axis.Key, column.Key), out int end) && !axes.TryGetValue(end, out bottom))
                     {
-                        hidden = time; inferred.Add(axis.Key);
+                        bottom = time; inferred.Add(axis.Key);
                     }
                     // For example, a cell merged over rows with period 1 at 8:00-8:45 and period 2
                     // at 8:55-9:40 becomes periods 1-2 from 480 to 580.
-                    var theory = new Timing { First = time.First, Last = hidden.Last, Start = time.Start, End = hidden.End,
-                        InferredStart = time.InferredStart, InferredEnd = hidden.InferredEnd };
+                    var cellTiming = new Timing { First = time.First, Last = bottom.Last, Start = time.Start, End = bottom.End,
+                        InferredStart = time.InferredStart, InferredEnd = bottom.InferredEnd };
                     // Periods are dropped when either row lacks them. When only one clock half is
                     // known, WithClock fills the other.
-                    if (theory.First == 0 || theory.Last == 0) theory.First = theory.Last = 0;
-                    if (theory.Start < 0 && theory.End >= 0 || theory.Start >= 0 && theory.End < 0)
-                        theory.WithClock(time.ReadStart, hidden.ReadEnd);
+                    if (cellTiming.First == 0 || cellTiming.Last == 0) cellTiming.First = cellTiming.Last = 0;
+                    if (cellTiming.Start < 0 && cellTiming.End >= 0 || cellTiming.Start >= 0 && cellTiming.End < 0)
+                        cellTiming.WithClock(time.ReadStart, bottom.ReadEnd);
                     var pieces = text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     // A multi-line cell is split into separate courses only when every line has
                     // '@' after its first character.
@@ -534,16 +534,16 @@ namespace WeekDesk
                         if (LooseSchedule.Noise(cell)) continue;
                         // An inconsistent timing is not passed on, so Draft falls back to a
                         // sequential placement.
-                        bool guess = theory.Last < theory.First || theory.Last > 30
-                            || theory.Last > 13 && theory.Start < 0 || theory.Start >= 0 && theory.End <= theory.Start;
-                        var course = Draft(cell, week, column.Value, guess ? null : theory, result, false);
+                        bool guess = cellTiming.Last < cellTiming.First || cellTiming.Last > 30
+                            || cellTiming.Last > 13 && cellTiming.Start < 0 || cellTiming.Start >= 0 && cellTiming.End <= cellTiming.Start;
+                        var course = Draft(cell, week, column.Value, guess ? null : cellTiming, result, false);
                         if (course == null) continue;
                         // A row numbered by position, or a merge with an unknown end, gives up its
                         // periods when the course has no clock. The course's From and Until values
                         // become its clock, and both halves are marked inferred.
                         bool inheritedEnd = inferred.Contains(axis.Key) && course.Start < 0;
                         if (inheritedEnd) { course.Start = course.From; course.End = course.Until; course.InferredStart = course.InferredEnd = true; course.FirstPeriod = course.LastPeriod = 0; }
-                        if (!guess) course.Review = ReviewHint(header < 0, inheritedEnd || theory.Partial);
+                        if (!guess) course.Review = ReviewHint(header < 0, inheritedEnd || cellTiming.Partial);
                         else if (header < 0) course.Review = ReviewHint(true, true);
                         result.Add(course);
                     }
@@ -733,9 +733,9 @@ namespace WeekDesk
             // day 2. The slot is the number of entries already on that day, modulo 7, and picks
             // Schedule.Starts and Schedule.Ends when timing must be filled in.
             if (guess) day = previous.Count % 7;
-            int start = previous.Count(c => c.Day == day) % 7;
+            int slot = previous.Count(c => c.Day == day) % 7;
             bool autoTime = timing == null || timing.Last > 30 || timing.Last > 13 && timing.Start < 0;
-            if (autoTime) timing = new Timing { Start = Schedule.Starts[start], End = Schedule.Ends[start],
+            if (autoTime) timing = new Timing { Start = Schedule.Starts[slot], End = Schedule.Ends[slot],
                 InferredStart = true, InferredEnd = true };
             var clock = Clock.Match(line);
             // A clock range with an unreadable start, or an end not after its start, is removed so

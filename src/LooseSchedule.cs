@@ -49,12 +49,12 @@ namespace WeekDesk {
             var norm = rows.Select(r => r.Select(Normalize).ToArray()).ToList();
             // The first row whose first cell is a lone weekday, and that has more than one cell,
             // marks a possible days-as-rows layout.
-            int hi = norm.FindIndex(r => r.Length > 1 && Regex.IsMatch(r[0], @"^(星期|周|礼拜)?[一二三四五六日天]$"));
+            int firstDayRow = norm.FindIndex(r => r.Length > 1 && Regex.IsMatch(r[0], @"^(星期|周|礼拜)?[一二三四五六日天]$"));
             // The check is skipped when a course-name header appears above that row, or when the
             // row holds further weekdays, because then the days run across the columns instead.
-            if (hi >= 0 && !norm.Take(hi).Any(r => r.Any(v => Regex.IsMatch(v, @"^(课程名?称?|科目|课名|course|subject)$", RegexOptions.IgnoreCase))) && norm[hi].Skip(1).All(s => !Regex.IsMatch(s, @"^(星期|周|礼拜)?[一二三四五六日天]$"))) {
-                var recs = norm.Skip(hi).Where(r => r.Length > 1 && CourseImport.Day(r[0]) >= 0).ToList();
-                var labRow = hi > 0 ? norm[hi - 1] : new string[0];
+            if (firstDayRow >= 0 && !norm.Take(firstDayRow).Any(r => r.Any(v => Regex.IsMatch(v, @"^(课程名?称?|科目|课名|course|subject)$", RegexOptions.IgnoreCase))) && norm[firstDayRow].Skip(1).All(s => !Regex.IsMatch(s, @"^(星期|周|礼拜)?[一二三四五六日天]$"))) {
+                var recs = norm.Skip(firstDayRow).Where(r => r.Length > 1 && CourseImport.Day(r[0]) >= 0).ToList();
+                var labRow = firstDayRow > 0 ? norm[firstDayRow - 1] : new string[0];
                 // The row above the first day row counts as a period-label row if any cell after
                 // the first looks like a time or period number, such as "8:00" or "第3节".
                 bool labels = labRow.Skip(1).Any(s => Regex.IsMatch(s, @"\d+[:节\-~至]|^第?[一二三四五六七八九十\d]+节?$"));

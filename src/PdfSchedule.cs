@@ -19,16 +19,16 @@ namespace WeekDesk {
                 // leaves the stream open, and the position is reset so the PDF loader reads from
                 // the start.
                 if (source.Length > 64L << 20) throw new InvalidDataException("PDF 超过 64 MB，请只保留课表页。");
-                byte[] vector = null;
-                if (source.Length <= 8L << 20) { using (var src = new BinaryReader(source, System.Text.Encoding.UTF8, true)) vector = src.ReadBytes((int)source.Length); source.Position = 0; }
+                byte[] bytes = null;
+                if (source.Length <= 8L << 20) { using (var src = new BinaryReader(source, System.Text.Encoding.UTF8, true)) bytes = src.ReadBytes((int)source.Length); source.Position = 0; }
                 using (var stream = source.AsRandomAccessStream()) {
                     PdfDocument pdf;
                     try { pdf = await PdfDocument.LoadFromStreamAsync(stream); }
                     catch (Exception ex) when (ex.HResult == unchecked((int)0x8007052B) || ex is UnauthorizedAccessException) { throw new InvalidDataException("无法打开受保护的 PDF，请使用未加密的课表。", ex); }
                     catch (Exception ex) when (ex.GetType() == typeof(Exception) || ex is COMException) { throw new InvalidDataException("无法打开 PDF，请检查文档是否损坏或加密。", ex); }
                     if (pdf.PageCount < 1 || pdf.PageCount > 32) throw new InvalidDataException("请选择 1–32 页的课表 PDF。");
-                    if (vector != null && !pdf.IsPasswordProtected) {
-                        var decoded = PdfTimetable.TryRead(vector, (int)pdf.PageCount, teachingWeek);
+                    if (bytes != null && !pdf.IsPasswordProtected) {
+                        var decoded = PdfTimetable.TryRead(bytes, (int)pdf.PageCount, teachingWeek);
                         // A null result means the direct extraction could not handle the file, so
                         // rendering takes over. An empty list means it did read the file but found
                         // nothing for this week, which is treated as an error.

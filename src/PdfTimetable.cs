@@ -306,17 +306,17 @@ namespace WeekDesk
                     if (!Active(weeks, teachingWeek)) continue;
                     int first = int.Parse(period.Groups[1].Value);
                     int last = period.Groups[2].Success ? int.Parse(period.Groups[2].Value) : first;
-                    PeriodTime stop, finish;
+                    PeriodTime firstTime, lastTime;
                     // Times apply only when both period labels were captured and the last one does
                     // not start before the first.
-                    if (captured.TryGetValue(first, out stop) && captured.TryGetValue(last, out finish) && stop.Start <= finish.Start)
+                    if (captured.TryGetValue(first, out firstTime) && captured.TryGetValue(last, out lastTime) && firstTime.Start <= lastTime.Start)
                     {
-                        course.Start = stop.Start;
+                        course.Start = firstTime.Start;
                         // A course spanning several periods runs from the first period's start to the last
                         // period's end.
-                        course.End = finish.End;
+                        course.End = lastTime.End;
                         // When the last period has no printed end, infer a 45-minute end and flag it for review.
-                        if (course.End < 0) { course.End = Math.Min(1440, finish.Start + 45); course.InferredEnd = true; course.Review = "结束时间根据原表作息推算"; }
+                        if (course.End < 0) { course.End = Math.Min(1440, lastTime.Start + 45); course.InferredEnd = true; course.Review = "结束时间根据原表作息推算"; }
                     }
                     // Period numbers are kept only when the rail is not in block mode and the
                     // range fits 1..13 without a time, or 1..30 with one; an entry that has

@@ -46,8 +46,8 @@ namespace WeekDesk
             for (int i = 1; i < times.Count; i++)
                 if (times[i - 1].Number <= 0 || times[i].Number == times[i - 1].Number + 1)
                 {
-                    var base0 = starts ? times[i - 1].Start : times[i - 1].End;
-                    if (base0 >= 0 && times[i].Start > base0) result.Add(times[i].Start - base0);
+                    var previous = starts ? times[i - 1].Start : times[i - 1].End;
+                    if (previous >= 0 && times[i].Start > previous) result.Add(times[i].Start - previous);
                 }
             return result;
         }
@@ -274,9 +274,9 @@ namespace WeekDesk
             for (int i = 1; i < points.Count; i++)
             {
                 int start = points[i - 1], end = points[i];
-                var source0 = periods.FirstOrDefault(t => t.Start <= start && t.End >= end);
-                if (source0 != null) rows.Add(source0.Start == start && source0.End == end ? source0
-                    : new PeriodTime { Start = start, End = end, Estimated = source0.Estimated });
+                var covering = periods.FirstOrDefault(t => t.Start <= start && t.End >= end);
+                if (covering != null) rows.Add(covering.Start == start && covering.End == end ? covering
+                    : new PeriodTime { Start = start, End = end, Estimated = covering.Estimated });
             }
             return rows.Count > 0 ? rows : DefaultRows();
         }

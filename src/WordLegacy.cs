@@ -101,9 +101,9 @@ namespace WeekDesk {
     if(document.Length<426||BitConverter.ToUInt16(document,0)!=0xA5DC||BitConverter.ToUInt16(document,2)<0xC1)throw BadFile();
     int flags=BitConverter.ToUInt16(document,10);if((flags&0x8100)!=0)throw BadFile();
     var table=StreamBytes(storage,(flags&0x0200)!=0?"1Table":"0Table");
-    int textLen=BitConverter.ToInt32(document,0x4C),fib=BitConverter.ToInt32(document,0x1A2),fibLen=BitConverter.ToInt32(document,0x1A6);
-    if(textLen<0||textLen>MaxBytes||fib<0||fibLen<5||fibLen>table.Length-fib)throw BadFile();
-    int i=fib,end=fib+fibLen;while(i+3<=end&&table[i]==1)i+=3+BitConverter.ToUInt16(table,i+1);
+    int textLen=BitConverter.ToInt32(document,0x4C),clx=BitConverter.ToInt32(document,0x1A2),clxLen=BitConverter.ToInt32(document,0x1A6);
+    if(textLen<0||textLen>MaxBytes||clx<0||clxLen<5||clxLen>table.Length-clx)throw BadFile();
+    int i=clx,end=clx+clxLen;while(i+3<=end&&table[i]==1)i+=3+BitConverter.ToUInt16(table,i+1);
     if(i+5>end||table[i]!=2)throw BadFile();
     int pcdLen=BitConverter.ToInt32(table,i+1);i+=5;
     if(pcdLen<16||pcdLen>end-i||(pcdLen-4)%12!=0)throw BadFile();

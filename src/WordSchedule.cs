@@ -149,11 +149,11 @@ internal sealed class WordSchedule {
                 // Example: with gridBefore 1 and a first cell spanning 2, that cell is column 1,
                 // column 2 is blank padding, and the next cell is column 3.
                 int column = cells.Count;
-                XElement? properties2 = cell.Element(w + "tcPr");
-                int span = Width(properties2?.Element(w + "gridSpan"), 1);
+                XElement? cellProperties = cell.Element(w + "tcPr");
+                int span = Width(cellProperties?.Element(w + "gridSpan"), 1);
                 // The row limit is checked only when a row has a cell.
                 if (column + span > 128 || rows.Count >= 512) throw new InvalidDataException("Word 表格过大，请只保留课表区域。");
-                XElement? merge = properties2?.Element(w + "vMerge");
+                XElement? merge = cellProperties?.Element(w + "vMerge");
                 IEnumerable<string> lines = cell.Descendants(w + "p").Where(p => p.Ancestors(w + "tc").First() == cell)
                     .Select(p => Paragraph(p, w)).Where(s => s.Length > 0);
                 string text = string.Join("\n", lines).Trim();
