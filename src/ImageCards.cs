@@ -183,29 +183,29 @@ namespace WeekDesk {
    return Lines(inner,block.Colour);
   }
   private static double Median(IEnumerable<double> values) {
-   double[] shown=values.OrderBy(v=>v).ToArray();
+   double[] sorted=values.OrderBy(v=>v).ToArray();
    // Upper median for even counts; 0 when empty.
-   return shown.Length==0 ? 0 : shown[shown.Length/2];
+   return sorted.Length==0 ? 0 : sorted[sorted.Length/2];
   }
   private Axis Columns(List<Card> blocks) {
    double cardWidth=Median(blocks.Select(c=>(double)c.Area.Width));
    // Robust ordered gaps: outlier headers/time-axis artefacts affect one
    // gap at most, so the left edge anchor still survives.
-   var lefts=blocks.Select(c=>c.Mid).Distinct().OrderBy(x=>x).ToArray();
+   var mids=blocks.Select(c=>c.Mid).Distinct().OrderBy(x=>x).ToArray();
    List<double> gaps=new List<double>();
-   for(int i=1;i<lefts.Length;i++) {
-    int delta=lefts[i]-lefts[i-1];
+   for(int i=1;i<mids.Length;i++) {
+    int delta=mids[i]-mids[i-1];
     // Counts how many columns a gap spans, e.g. card width 100 and gap 212 give round(2.0)=2, so
     // 106 per column.
     int column=(int)Math.Round(delta/(cardWidth*1.06));
     if(column>0) gaps.Add((double)delta/column);
    }
-   Axis axis=new Axis{ Step=gaps.Count==0?cardWidth*1.055:Median(gaps), First=lefts[0]};
+   Axis axis=new Axis{ Step=gaps.Count==0?cardWidth*1.055:Median(gaps), First=mids[0]};
    // A spacing outside 0.9–1.4 card widths is not a week grid.
    if(axis.Step<cardWidth*.9 || axis.Step>cardWidth*1.4) return null;
    while(axis.First>axis.Step*2) axis.First-=axis.Step;
    // If the rightmost block would fall past column 6, column zero is moved one step right.
-   if(axis.Position(lefts.Last())>6) axis.First+=axis.Step;
+   if(axis.Position(mids.Last())>6) axis.First+=axis.Step;
    return axis;
   }
   private void Header(Axis axis,int top) {
@@ -273,18 +273,18 @@ namespace WeekDesk {
     }
     foreach(Match match in Regex.Matches(normalized,@"(?<!\d)([012]?\d):([0-5]\d)(?!\d)")) {
      // Minutes since midnight, e.g. 8:30 gives 510.
-     int potential=int.Parse(match.Groups[1].Value)*60+int.Parse(match.Groups[2].Value);
-     if(potential>=1440) continue;
+     int minute=int.Parse(match.Groups[1].Value)*60+int.Parse(match.Groups[2].Value);
+     if(minute>=1440) continue;
      // A sequence that moves backward above the first card restarts the
      // time axis.
-     if(times.Count>0 && potential<times.Last().Start &&
+     if(times.Count>0 && minute<times.Last().Start &&
       line.Y<blocks.Min(c=>c.Area.Top)) times.Clear();
-     times.Add(new Anchor{Y=line.Y,Start=potential});
+     times.Add(new Anchor{Y=line.Y,Start=minute});
      if(slots.Count>0) {
       Anchor last=slots.Last();
       // The first time read after a period label becomes its start; a later, larger one its end.
-      if(last.Start<0) last.Start=potential;
-      else if(potential>last.Start) last.End=potential;
+      if(last.Start<0) last.Start=minute;
+      else if(minute>last.Start) last.End=minute;
      }
     }
    }
@@ -391,10 +391,10 @@ namespace WeekDesk {
     var timeAxis=TimeAxis(axis,blocks);
     // One block with no day evidence and no time legend gives no result.
     if(axis.GuessedDay && timeAxis.Count==0 && blocks.Count<2) return null;
-    double rows=Median(timeAxis.Where(s=>s.Start>=0 && s.End>s.Start).Select(s=>(double)s.End-s.Start));
+    double slotLength=Median(timeAxis.Where(s=>s.Start>=0 && s.End>s.Start).Select(s=>(double)s.End-s.Start));
     // Slots of 75 minutes or more make period numbers unreliable, so they are cleared and slots
     // come from clock times.
-    if(rows>=75) foreach(Anchor s in timeAxis) s.Period=0;
+    if(slotLength>=75) foreach(Anchor s in timeAxis) s.Period=0;
     List<int> rowStarts=new List<int>();
     // Distinct row tops, merged when closer than 0.12 of a step, feed AssignTimes' fallback.
     foreach(Card b in blocks.OrderBy(c=>c.Area.Top)) if(rowStarts.Count==0 || b.Area.Top-rowStarts.Last()>axis.Step*.12) rowStarts.Add(b.Area.Top);

@@ -113,7 +113,7 @@ namespace WeekDesk {
 					for(int y2 = start; y2 <= last; y2++) { x0 = Math.Min(x0, minx[y2]); x1 = Math.Max(x1, maxx[y2]); }
 					// Lines shorter than 8 rows are skipped.
 					if(last - start >= 7 && x1 - x0 >= 3) {
-						int individual = (last - start) / 2;
+						int halfHeight = (last - start) / 2;
 						int by = -1, ey = -1;
 						// Columns with at least max(3, height / 4) dark pixels mark the dense body
 						// of the line.
@@ -122,10 +122,10 @@ namespace WeekDesk {
 							for(int line = start; line <= last; line++) if(pixels[(line + top) * width + x] < 155) d++;
 							if(d >= Math.Max(3, (last - start) / 4)) { if(by < 0) by = x; ey = x; }
 						}
-						// Unless wide, stray ink is cut away. For a 20-row line, individual is 10;
+						// Unless wide, stray ink is cut away. For a 20-row line, halfHeight is 10;
 						// if the body starts more than 24 pixels after the first ink, the left
 						// edge moves to 10 pixels before the body.
-						if(!wide && by >= 0) { if(by - x0 > individual * 2 + 4) x0 = by - individual; x1 = Math.Min(x1, ey + individual); }
+						if(!wide && by >= 0) { if(by - x0 > halfHeight * 2 + 4) x0 = by - halfHeight; x1 = Math.Min(x1, ey + halfHeight); }
 						// The margin is a fifth of the line height, an eighth for wide or contrast
 						// reads, and at least 2; the region is clamped to the cell.
 						int margin = Math.Max(2, (last - start) / (wide || contrast != null ? 8 : 5));
@@ -198,14 +198,14 @@ namespace WeekDesk {
 					// The final fallback applies only to the first row of small tables. `continue`
 					// moves on to the next candidate header row.
 					if(row == 0 && names.Length <= 8 && ys.Length <= 16) {
-						var explicitHalf = Regex.IsMatch(names[0], @"^(节次|时段|时间|课节|上午|第?1节?|\d{1,2}[:：]\d\d)");
-						if(explicitHalf || names.Length <= 7) {
-							if(!explicitHalf && names.Any(s => Regex.IsMatch(s, @"姓名|身份证|学号|班级|电话|课程|序号|学分"))) continue;
-							if(!explicitHalf && !names.Any(s => s.Contains("@") || s.Contains("教室") || s.Contains("楼"))) continue;
+						var firstIsAxis = Regex.IsMatch(names[0], @"^(节次|时段|时间|课节|上午|第?1节?|\d{1,2}[:：]\d\d)");
+						if(firstIsAxis || names.Length <= 7) {
+							if(!firstIsAxis && names.Any(s => Regex.IsMatch(s, @"姓名|身份证|学号|班级|电话|课程|序号|学分"))) continue;
+							if(!firstIsAxis && !names.Any(s => s.Contains("@") || s.Contains("教室") || s.Contains("楼"))) continue;
 							// timeCol is -1 unless the first header is exactly a slot heading, and
 							// Grid treats -1 as having no header row.
-							int timeCol = explicitHalf && Regex.IsMatch(names[0], @"^(节次|时段|时间|课节)$") ? 0 : -1;
-							int start = explicitHalf ? 1 : 0;
+							int timeCol = firstIsAxis && Regex.IsMatch(names[0], @"^(节次|时段|时间|课节)$") ? 0 : -1;
+							int start = firstIsAxis ? 1 : 0;
 							var days = Enumerable.Range(start, names.Length - start).ToArray();
 							if(days.Length >= 2) { foreach(int c in days) names[c] = "周" + "一二三四五六日"[c - start]; return Grid(timeCol, days, names, teachingWeek, true); }
 						}
@@ -217,17 +217,17 @@ namespace WeekDesk {
 		private List<CourseEntry> Grid(int header, int[] days, string[] names, int week, bool guessed) {
 			// When the first day is column 0, there are no time columns and slots are numbered by
 			// row.
-			bool fixedFour = days[0] == 0;
+			bool noTimeColumns = days[0] == 0;
 			// Time columns are the column just left of the first day, plus earlier columns whose
 			// headings name a slot or time when a header exists.
 			int[] timeCols = Enumerable.Range(0, days[0]).Where(i => i == days[0] - 1 || header >= 0 && Regex.IsMatch(names[i], "节次|课节|时间|时段|开始|结束")).ToArray();
 			int labels = Math.Max(1, timeCols.Length);
-			string[] blank = fixedFour || header < 0 ? new[] { "节次" } : timeCols.Select(i => names[i]).ToArray();
+			string[] blank = noTimeColumns || header < 0 ? new[] { "节次" } : timeCols.Select(i => names[i]).ToArray();
 			var table = new List<string[]> { blank.Concat(days.Select(c => names[c])).ToArray() };
 			// Key (table row index, table column) maps to the last slot a merged cell covers: with
 			// header 0, a cell at row 2 ending at rule 5 covers slot 4.
-			var lessons = new Dictionary<Tuple<int, int>, int>();
-			bool slotsGuessed = fixedFour;
+			var merges = new Dictionary<Tuple<int, int>, int>();
+			bool slotsGuessed = noTimeColumns;
 			for(int row = header + 1; row < ys.Length - 1; row++) {
 				var values = new string[days.Length + labels];
 				for(int i = 0; i < timeCols.Length; i++) {
@@ -238,7 +238,7 @@ namespace WeekDesk {
 				// number and is flagged; a labelled grid that already has 8 table rows stops here
 				// instead.
 				if(!values.Take(labels).Any(label => Regex.IsMatch(label ?? "", @"\d|^第?[一二三四五六七八九十]+节$"))) {
-					if(!fixedFour && table.Count >= 8) break;
+					if(!noTimeColumns && table.Count >= 8) break;
 					values[labels - 1] = (row - header).ToString(); slotsGuessed = true;
 				}
 				for(int d = 0; d < days.Length; d++) {
@@ -251,12 +251,12 @@ namespace WeekDesk {
 					// Any cell with a period range, more than one week range or the listed place
 					// word makes the whole grid return null.
 					if(Regex.IsMatch(text, @"校本部|第?\d{1,2}[-~一－—至～]\d{1,2}节") || Regex.Matches(text, @"\d{1,2}[-~一－—至～]\d{1,2}周").Count > 1) return null;
-					if(end > row + 1) lessons[Tuple.Create(table.Count, d + labels)] = end - 1 - header;
+					if(end > row + 1) merges[Tuple.Create(table.Count, d + labels)] = end - 1 - header;
 					values[d + labels] = text;
 				}
 				table.Add(values);
 			}
-			var result = CourseImport.ParseRows(table, week, lessons);
+			var result = CourseImport.ParseRows(table, week, merges);
 			foreach(var course in result) {
 				if(guessed) course.Review = "星期按列暂排";
 				// When both guesses apply, the notes are joined.

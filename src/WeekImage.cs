@@ -119,12 +119,12 @@ namespace WeekDesk
                     // that OCR is tried next; any other exception propagates.
                     try {
                         // 彩色课程块和卡片样式先于 Windows OCR 尝试。
-                        List<CourseEntry> fromColours = new ImageTable(preparedColour).Read(teachingWeek);
+                        List<CourseEntry> fromTable = new ImageTable(preparedColour).Read(teachingWeek);
                         // Only null moves on to the next reader; a non-null list is returned as
                         // is, even when it is empty.
-                        if (fromColours != null) return fromColours;
-                        List<CourseEntry> fromFour = new ImageCards(preparedColour).Read(teachingWeek);
-                        if (fromFour != null) return fromFour;
+                        if (fromTable != null) return fromTable;
+                        List<CourseEntry> fromCards = new ImageCards(preparedColour).Read(teachingWeek);
+                        if (fromCards != null) return fromCards;
                     } catch (TypeLoadException) {
                     } catch (NotSupportedException) {
                     } catch (COMException) {
@@ -395,9 +395,9 @@ namespace WeekDesk
                 }
             }
 
-            // catchGap holds the last dark row; a rule is recorded only when more than five rows
+            // lastDark holds the last dark row; a rule is recorded only when more than five rows
             // lie between it and that row, so a thick line counts once, at its top.
-            List<int> rules = new List<int>(); int catchGap = -10;
+            List<int> rules = new List<int>(); int lastDark = -10;
             for (int y = (int)grid.Top + 1; y < height; y++) {
                 int span = 0, marginal = 0;
                 for (int x = 0; x < width; x += 3) {
@@ -409,7 +409,7 @@ namespace WeekDesk
                 // A rule needs about 65% of the samples dark and, when the label margin is wider
                 // than 25 pixels, about 25% of the samples in that margin.
                 if (span * 3 < width * .65 || grid.Left > 25 && marginal * 3 < grid.Left * .25) continue;
-                if (y - catchGap > 5) rules.Add(y); catchGap = y;
+                if (y - lastDark > 5) rules.Add(y); lastDark = y;
             }
             // Seven rules with the last one above the bottom 3% get the image bottom as the
             // eighth.
@@ -467,7 +467,7 @@ namespace WeekDesk
             var ranges = lines.Select((s, i) => new { i, m = WeekRange.Match(s) }).Where(r => r.m.Success).ToList();
             // Several ranges are allowed only when a teaching week selects one.
             if (ranges.Count > 1 && week <= 0) throw new InvalidDataException("图片里同一时段有多个周次，请先设置教学周，或上传单周课表。");
-            string teacher = "", roomLine = "", period = "";
+            string teacher = "", roomLine = "", weeks = "";
             string body;
             if (ranges.Count > 0) {
                 // Without a teaching week the first range is used; otherwise the first containing
@@ -482,7 +482,7 @@ namespace WeekDesk
                 // With at least two title lines, a last line of two or three Chinese characters or
                 // two or more Latin letters becomes the teacher.
                 if (bodyEnd - bodyStart > 1 && Regex.IsMatch(lines[bodyEnd - 1], @"^(?:[\u4e00-\u9fff]{2,3}|[A-Za-z]{2,})$")) teacher = lines[--bodyEnd];
-                period = range.m.Groups[1].Value + "-" + range.m.Groups[2].Value + "周";
+                weeks = range.m.Groups[1].Value + "-" + range.m.Groups[2].Value + "周";
                 body = String.Concat(lines.Skip(bodyStart).Take(bodyEnd - bodyStart));
                 // 地点紧接在周次行之后，可能折成两行。
                 int after = range.i + 1;
@@ -515,7 +515,7 @@ namespace WeekDesk
             // A title of only digits and symbols is not a course.
             if (!Regex.IsMatch(body, @"[A-Za-z\u4E00-\u9FFF]")) return null;
             if (roomLine == "教室待定") roomLine = "";
-            return new CourseEntry { Title = body, Room = roomLine, Teacher = teacher, Weeks = period, Day = day, Slot = slot };
+            return new CourseEntry { Title = body, Room = roomLine, Teacher = teacher, Weeks = weeks, Day = day, Slot = slot };
         }
 
         // 找出文本中的 HH:MM 时间，返回分钟数。
