@@ -287,8 +287,8 @@ namespace WeekDesk
             week.Validate();
             // With the merge box checked the import is overlaid on the draft instead of replacing
             // it.
-            bool overwrite = merge.IsChecked == true;
-            Fill(week, overwrite, true);
+            bool overlay = merge.IsChecked == true;
+            Fill(week, overlay, true);
             if (!picture) { originalImage = null; reference.Visibility = Visibility.Collapsed; }
             int review = entries.Count(delegate(CourseEntry c) { return !string.IsNullOrWhiteSpace(c.Review); });
             int index = Schedule.Week(Monday, firstMonday);
@@ -298,7 +298,7 @@ namespace WeekDesk
             // set, else nothing.
             Status(label + (FilterWeek == 0 ? " · 未筛选周次" : "") + " · 已读入 " + entries.Count + " 节课" + (review > 0 ? "，其中 " + review + " 节待核对。" : "。")
                 + (entries.Any(delegate(CourseEntry c) { return c.FirstPeriod > 0 && c.Start < 0; }) ? "仅有节次的课程按现有作息换算。" : week.Times != null ? "点「周课表」查看作息，≈ 表示推算时间。" : "")
-                + (overwrite ? "已合并到草稿。" : "保存后将替换所选周的课程。")
+                + (overlay ? "已合并到草稿。" : "保存后将替换所选周的课程。")
                 + (picture ? "请对照原图核对。" : "请核对后保存。"), false);
         }
 

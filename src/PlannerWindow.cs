@@ -229,10 +229,10 @@ sealed class PlannerWindow : Window {
   // gives class 1 and short, so the margins are 11, the header row 45, the footer row 30 and the
   // corner radius 17.
   int nextSize = width < 515 ? 0 : width < 700 ? 1 : width < 890 ? 2 : 3;
-  bool next = height < 455;
+  bool nextShort = height < 455;
   // Layout is rebuilt only when the class or the short flag changes, not on every resize pixel.
-  if (sizeClass == nextSize && shortWindow == next) return;
-  sizeClass = nextSize; shortWindow = next;
+  if (sizeClass == nextSize && shortWindow == nextShort) return;
+  sizeClass = nextSize; shortWindow = nextShort;
   Grid inner = (Grid)paper.Child;
   double horizontal = sizeClass == 0 ? 8 : (sizeClass == 1 ? 11 : 19);
   inner.Margin = new Thickness(horizontal, 0, horizontal, 0);

@@ -87,7 +87,7 @@ namespace WeekDesk
                 state.Width < 0 || state.Height < 0 || !IsFinite(state.Width) || !IsFinite(state.Height) ||
                 !IsFinite(state.Left) || !IsFinite(state.Top))
                 throw new InvalidDataException("窗口设置无效。");
-            HashSet<string> courses = new HashSet<string>(), customWeeks = new HashSet<string>();
+            HashSet<string> planIds = new HashSet<string>(), customWeeks = new HashSet<string>();
             foreach (CourseWeek week in state.CourseWeeks)
             {
                 // Custom-week Mondays must parse, be unique and fall on a Monday. Each week then
@@ -99,9 +99,9 @@ namespace WeekDesk
             }
             foreach (Plan item in state.Plans)
             {
-                // The courses set collects plan Ids, so duplicate Ids are rejected along with
+                // planIds collects the plan Ids, so duplicate Ids are rejected along with
                 // blank titles, bad dates and out-of-range times.
-                if (item == null || String.IsNullOrWhiteSpace(item.Id) || !courses.Add(item.Id) ||
+                if (item == null || String.IsNullOrWhiteSpace(item.Id) || !planIds.Add(item.Id) ||
                     String.IsNullOrWhiteSpace(item.Title) || !ValidDate(item.Date) ||
                     item.Start < 0 || item.End > 24 * 60 || item.Start >= item.End)
                     throw new InvalidDataException("计划的内容、时间或编号无效。");
