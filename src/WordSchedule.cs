@@ -17,8 +17,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 namespace WeekDesk;
-using C = System.Collections.Generic.List<CourseEntry>;
-using T = System.Threading.Tasks.Task;
 
 // Converts common Word timetable layouts into the app's course entries.
 internal sealed class WordSchedule {
@@ -28,7 +26,7 @@ internal sealed class WordSchedule {
     /// </summary>
     const int MaxXml = 8 * 1024 * 1024;
     readonly int week;
-    readonly C entries = [];
+    readonly List<CourseEntry> entries = [];
     /// <summary>
     /// Holds the message of the last table, text block or picture that failed; a later failure
     /// overwrites an earlier one.
@@ -36,7 +34,7 @@ internal sealed class WordSchedule {
     string? issue;
     WordSchedule(int teachingWeek) => week = teachingWeek;
 
-    internal static Task<C> ReadAsync(string file, int teachingWeek) => T.Run(
+    internal static Task<List<CourseEntry>> ReadAsync(string file, int teachingWeek) => Task.Run(
         async () => {
             WordSchedule reader = new(teachingWeek);
             bool xml;
@@ -79,7 +77,7 @@ internal sealed class WordSchedule {
         return XElement.Load(reader);
     }
 
-    async T Document(ZipArchive archive) {
+    async Task Document(ZipArchive archive) {
         XElement document = Xml(archive.GetEntry("word/document.xml"));
         // All later w-prefixed lookups use the root's own namespace rather than a fixed one.
         XNamespace w = document.Name.Namespace;
@@ -243,7 +241,7 @@ internal sealed class WordSchedule {
         }
     }
 
-    async Task<C> Picture(ZipArchiveEntry part) {
+    async Task<List<CourseEntry>> Picture(ZipArchiveEntry part) {
         if (part.Length > 32 * 1024 * 1024)
             throw new InvalidDataException("Word 中的课表图片过大，请调整到 32 MB 以内。");
         using MemoryStream memory = new();
