@@ -13,7 +13,6 @@ using System.Windows.Controls;
 
 namespace WeekDesk {
     sealed class PlanDialog : CardDialog {
-        static readonly string[] DayNames = { "周一", "周二", "周三", "周四", "周五", "周六", "周日" };
         readonly Planner planner;
         readonly Plan item;
         readonly TextBox title, from, until;
@@ -47,7 +46,7 @@ namespace WeekDesk {
             Label("同时添加到本周其他几天");
             var week = Ui.Line();
             for (int day = 0; day < 7; day++) {
-                days[day] = new CheckBox { Content = DayNames[day], Foreground = Muted, Margin = new Thickness(0, 0, 12, 0), VerticalContentAlignment = VerticalAlignment.Center };
+                days[day] = new CheckBox { Content = WeekView.DayNames[day], Foreground = Muted, Margin = new Thickness(0, 0, 12, 0), VerticalContentAlignment = VerticalAlignment.Center };
                 week.Children.Add(days[day]);
             }
             Body.Children.Add(week);

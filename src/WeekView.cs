@@ -23,7 +23,7 @@ sealed class WeekView : Grid {
  /// relies on each label's second child being the end time.
  /// </summary>
  readonly List<StackPanel> times=new List<StackPanel>();
- static readonly string[] DayNames={"周一","周二","周三","周四","周五","周六","周日"};
+ internal static readonly string[] DayNames={"周一","周二","周三","周四","周五","周六","周日"};
  readonly PlannerTheme theme; readonly Action<Plan,bool> edit; readonly Action<Plan> toggle;
  internal WeekView(Planner model,List<Plan> weekPlans,Action<Plan,bool> editPlan,Action<Plan> togglePlan,PlannerTheme selected) {
   planner=model;theme=selected;edit=editPlan;toggle=togglePlan;UseLayoutRounding=false;TextOptions.SetTextFormattingMode(this,TextFormattingMode.Ideal);
